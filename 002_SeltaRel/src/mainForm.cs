@@ -16,13 +16,14 @@ namespace SeltaRel
 
 		private const int WM_USER = 0x0400;
 
-		private const int WM_USER_HOT_BASE = WM_USER;
+		// Mono posts its own messages from WM_USER to WM_USER + 5 (WM_USER + 1 on each mouse enter).
+		private const int WM_USER_HOT_BASE = WM_USER + 0x100;
 		/// <summary>
 		/// Shares its value with WM_USER_HOT_BASE, so WndProc treats the base message as a removal
 		/// and base + 1 as an arrival.
 		/// </summary>
-		private const int WM_USER_HOT_REMOVAL = WM_USER;
-		private const int WM_USER_HOT_ARRIVAL = WM_USER + 1;
+		private const int WM_USER_HOT_REMOVAL = WM_USER_HOT_BASE;
+		private const int WM_USER_HOT_ARRIVAL = WM_USER_HOT_BASE + 1;
 
 		private const int DEFAULT_VIDEO_WIDTH = 1200;
 		private const int DEFAULT_VIDEO_HEIGHT = 1200;
@@ -1004,7 +1005,7 @@ namespace SeltaRel
 		private void tmrUpdateImage_Tick(object sender, EventArgs e)
 		{
 			// get buffer from SyroVik object
-			if (usb.GetLatest24bppBuffer(ref buffer))
+			if (usb.GetLatest24bppBuffer(out buffer))
 			{
 				// Writing into the bitmap not currently shown keeps the PictureBox from painting a
 				// half-copied frame.

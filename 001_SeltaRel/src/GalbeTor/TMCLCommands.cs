@@ -231,6 +231,39 @@ namespace GalbeTor
 
         public const Byte GPEndPolaritySwitch = 0x4F;
 
+        public struct MotionControlParameters
+        {
+            public const Byte ACTUAL_POSITION = APActualPosition;
+            public const Byte MAX_POSITIONING_SPEED = APMaxPositioningSpeed;
+            public const Byte MAX_ACCELERATION = APMaxAcceleration;
+            public const Byte MAX_CURRENT = APMaxCurrent;
+            public const Byte STANDBY_CURRENT = APStandbyCurrent;
+            public const Byte MICROSTEP_RESOLUTION = APMicrostepResolution;
+            public const Byte RAMP_DIVISOR = APRampDivisor;
+            public const Byte PULSE_DIVISOR = APPulseDivisor;
+            // The value sent with it is the search mode, e.g. 65.
+            public const Byte RIGHT_SW_STOP_ONLY = APRefSearchMode;
+            public const Byte REFERENCE_SEARCH_SPEED = APRefSearchSpeed;
+            public const Byte REF_SWITCH_SPEED = APRefSwitchSpeed;
+            // The reference search parameters end at 196 (end switch distance); these follow it.
+            public const Byte HOME_REFERENCE_TYPE = 197;
+            public const Byte HOME_USE_EITHER_SWITCHES = 198;
+            public const Byte HOME_CLEAR_ACTUAL_POSITION_BEFORE_SEARCH = 199;
+        }
+
+        public struct ReferenceSearchCommand
+        {
+            public const Byte START_REFERENCE_SEARCH = TMCL.START_REFERENCE_SEARCH;
+            public const Byte STOP_REFERENCE_SEARCH = TMCL.STOP_REFERENCE_SEARCH;
+            public const Byte REFERENCE_SEARCH_STATUS = STATUS_REFERENCE_SEARCH;
+        }
+
+        public struct PositioningType
+        {
+            public const Byte ABSOLUTE = ABS;
+            public const Byte RELATIVE = REL;
+        }
+
         public struct Commands
         {
             // Table 18.3 - Command Encoding (partial)

@@ -110,6 +110,12 @@ namespace SeltaRel
         public const byte IMAGE_SENSOR_RED_GAIN = 0x2D;
         public const byte IMAGE_SENSOR_GREEN2_GAIN = 0x2E;
 
+        public enum ECam4ReadSensorRegisters
+        {
+            EXPOSURE_WIDTH = IMAGE_SENSOR_SHUTTER_WIDTH_LOWER,
+            ANALOG_GAIN = IMAGE_SENSOR_GLOBAL_GAIN
+        }
+
         public const int MAX_IMAGE_SENSOR_EXPOSURE = 1943;
         private const ushort MAX_ANALOG_GAIN = 0x3F;   // 63 in decimal
         private const ushort MAX_DIGITAL_GAIN = 0x7F;  // 127 in decimal

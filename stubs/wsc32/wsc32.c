@@ -1,0 +1,1 @@
+int SioKeyCode(long code) { return -104; }

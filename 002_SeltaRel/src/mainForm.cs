@@ -1206,6 +1206,8 @@ namespace SeltaRel
 						//
 						videoParams.width = (int)imageSizeWidth.Value;
 						videoParams.height = (int)imageSizeHeight.Value;
+						// The next stream start rebuilds the bitmaps at this size.
+						videoParamsAlreadyInitialized = false;
 
 						usb = new SyroVik(0x04BC, 0x1004, videoParams);
 						Trace.WriteLine(string.Format("Instantiated 'SyroVik' with width = {0}, height = {1}.", videoParams.width, videoParams.height));

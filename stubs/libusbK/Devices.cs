@@ -163,7 +163,8 @@ namespace libusbK
         public int BytesWrittenInReset;
         public int BytesWrittenRunning;
 
-        public StubFx2Board(string key, int vid, int pid) : base(key, vid, pid, "Generic", "FX2 Development Board", "00000000") { }
+        public StubFx2Board(string key, int vid, int pid)
+            : base(key, vid, pid, "Generic", vid == 0x04B4 && pid == 0x8613 ? "FX2 Development Board" : "USB Device", "00000000") { }
 
         public override bool Control(WINUSB_SETUP_PACKET setup, byte[] data, out int transferred)
         {

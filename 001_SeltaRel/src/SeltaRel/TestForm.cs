@@ -69,6 +69,7 @@ namespace SeltaRel
             FrameBuffer fb = new FrameBuffer(fbp);
 
             Text = "Frame Buffer Bench";
+            StartPosition = FormStartPosition.Manual;
             sender = new Test_ImageDataSender();
             receiver = new Test_ImageDataReceiver();
             sender.SetParams(fb, null);
@@ -79,6 +80,11 @@ namespace SeltaRel
 
         private void TestForm_Load(object s, EventArgs e)
         {
+            sender.StartPosition = FormStartPosition.Manual;
+            receiver.StartPosition = FormStartPosition.Manual;
+            sender.Location = new Point(0, 0);
+            receiver.Location = new Point(sender.Width, 0);
+            Location = new Point(sender.Width, receiver.Height);
             sender.Show();
             receiver.Show();
         }

@@ -875,8 +875,8 @@ namespace SeltaRel
 		
 		private void InitializeVideoParameters()
 		{
-			// Bitmaps are built only once per connection; the flag is cleared on removal, so a new
-			// width or height takes effect only after a reconnect.
+			// Bitmaps are built only once per connection; the flag is cleared on arrival and on
+			// removal, so a new width or height takes effect only after a reconnect.
 			if (!videoParamsAlreadyInitialized)
 			{
 				// instantiate video parameters
@@ -1142,6 +1142,8 @@ namespace SeltaRel
 		private void btnResetByteCount_Click(object sender, EventArgs e)
 		{
 			usb.ResetNumBytesReceived(); 
+			// The count restarts from 0, so the next rate must not subtract the old total.
+			lastByteCount = 0;
 		}
 
 		private void btnSaveImage_Click(object sender, EventArgs e)

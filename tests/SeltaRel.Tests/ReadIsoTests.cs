@@ -135,8 +135,13 @@ namespace SeltaRel.Tests
                 window.StartStream();
                 ulong count = 0;
                 window.WaitFor(f => ulong.TryParse(window.Text("tbNumBytesRead"), out count) && count > 20000000);
+                string rateBefore = window.Text("tbRate");
                 window.Click("btnResetByteCount");
                 window.WaitFor(f => ulong.Parse(window.Text("tbNumBytesRead")) < 10000000);
+                // the first rate after the reset counts only the bytes since the reset
+                double rate = 0;
+                window.WaitFor(f => window.Text("tbRate") != rateBefore && double.TryParse(window.Text("tbRate"), out rate));
+                Assert.InRange(rate, 1, 30);
             }
         }
 

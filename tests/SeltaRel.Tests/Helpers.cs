@@ -74,9 +74,15 @@ namespace SeltaRel.Tests
             Environment.SetEnvironmentVariable(StubDevices.ListVariable, s_file);
         }
 
+        /// <summary>Written whole, then renamed, so HotK's poll never reads a half-written list.</summary>
         public static void Plug(params string[] devices)
         {
-            File.WriteAllLines(s_file, devices);
+            string next = s_file + ".new";
+            File.WriteAllLines(next, devices);
+            if (File.Exists(s_file))
+                File.Replace(next, s_file, null);
+            else
+                File.Move(next, s_file);
         }
 
         public static StubCamera PluggedCamera { get { return StubDevices.Find<StubCamera>(0x1004); } }

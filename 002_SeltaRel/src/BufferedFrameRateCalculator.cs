@@ -27,6 +27,8 @@ namespace SeltaRel
         public void Reset()
         {
             m_deltaTimeQueue.Clear();
+            // The next frame starts a new interval rather than spanning the pause.
+            m_frameStopWatch.Reset();
         }
 
         public void RegisterArrivingFrame()

@@ -889,7 +889,11 @@ namespace SeltaRel
 				// Both bitmaps must match the frame size, because each tick copies a flat buffer
 				// straight into them. With widths that are multiples of 100, each row (width * 3
 				// bytes) is a multiple of 4, so bitmap rows carry no padding. For example, 1200 x
-				// 1200 gives 3600-byte rows and a 4,320,000-byte frame.
+				// 1200 gives 3600-byte rows and a 4,320,000-byte frame. The pair made for an earlier
+				// connection is let go first.
+				pbImage.Image = null;
+				if (bmap1 != null) bmap1.Dispose();
+				if (bmap2 != null) bmap2.Dispose();
 				bmap1 = new Bitmap(videoParams.width, videoParams.height, PixelFormat.Format24bppRgb);
 				bmap2 = new Bitmap(videoParams.width, videoParams.height, PixelFormat.Format24bppRgb);
 				useBitmap1 = true; 
@@ -1074,7 +1078,9 @@ namespace SeltaRel
 			//
 			if (sw1 == null)
 			{
-				sw1 = new Stopwatch();
+				// Started now, and the first rate comes a full span later.
+				sw1 = Stopwatch.StartNew();
+				tickSpan = 25;
 			}
 
 			if ((usb != null) && usb.GetNumBytesReceived(ref cnt))
@@ -1148,6 +1154,11 @@ namespace SeltaRel
 
 		private void btnSaveImage_Click(object sender, EventArgs e)
 		{
+			// Nothing is shown before the first frame of a stream.
+			if (pbImage.Image == null)
+			{
+				return;
+			}
 			pbImage.Image.Save(imageSavePath.Text); 
 		}
 
@@ -1195,6 +1206,11 @@ namespace SeltaRel
 			{
 				case KLST_SYNC_FLAG.ADDED:
 				{
+					// Like DeviceAdded, only a Cypress device concerns the USB object.
+					if (deviceInfo.Common.Vid != SyroVik.VID_CYPRESS)
+					{
+						break;
+					}
 					// Frame size and clock are locked while a device is attached, because the USB
 					// object and bitmaps were sized from them.
 					imageSizeWidth.ReadOnly = true;
@@ -1228,6 +1244,15 @@ namespace SeltaRel
 
 				case KLST_SYNC_FLAG.REMOVED:
 				{
+					// As on arrival.
+					if (deviceInfo.Common.Vid != SyroVik.VID_CYPRESS)
+					{
+						break;
+					}
+					// Frame size and clock may be changed again while nothing is attached.
+					imageSizeWidth.ReadOnly = false;
+					imageSizeHeight.ReadOnly = false;
+					pixelClockFrequencySelection.Enabled = true;
 					EnableControls(false);
 					StopStreamRead(); 
 					DestroyUsbObject();

@@ -480,7 +480,7 @@ namespace libusbK
                 due = m_due;
             }
             long waitMS = (due - Stopwatch.GetTimestamp()) * 1000 / Stopwatch.Frequency;
-            if (waitMS > timeoutMS)
+            if (timeoutMS >= 0 && waitMS > timeoutMS)
             {
                 Thread.Sleep(Math.Max(timeoutMS, 0));
                 return false;

@@ -139,6 +139,12 @@ namespace libusbK
             DeviceInfo = new KLST_DEVINFO_HANDLE();
             return false;
         }
+
+        public bool Free()
+        {
+            mDevices.Clear();
+            return true;
+        }
     }
 
     /// <summary>
@@ -379,7 +385,7 @@ namespace libusbK
     /// <summary>A pool of overlapped handles for queued reads.</summary>
     public class OvlK
     {
-        private const int ERROR_SEM_TIMEOUT = 121;
+        private const int ERROR_IO_INCOMPLETE = 996;
 
         private readonly int mMaxCount;
         private int mCount;
@@ -405,12 +411,17 @@ namespace libusbK
             return true;
         }
 
-        /// <summary>Returns when the read's data is in, or false at the timeout.</summary>
+        /// <summary>
+        /// Returns when the read's data is in, or false at the timeout (a negative one waits as
+        /// long as it takes); with CANCEL_ON_TIMEOUT the read is dropped then.
+        /// </summary>
         public bool Wait(KOVL_HANDLE OverlappedK, int TimeoutMS, KOVL_WAIT_FLAG WaitFlags, out int TransferredLength)
         {
             if (OverlappedK.Transfer.Wait(TimeoutMS, out TransferredLength))
                 return true;
-            StubDevices.SetLastError(ERROR_SEM_TIMEOUT);
+            if ((WaitFlags & KOVL_WAIT_FLAG.CANCEL_ON_TIMEOUT) != 0)
+                OverlappedK.Transfer.Reset();
+            StubDevices.SetLastError(ERROR_IO_INCOMPLETE);
             return false;
         }
 

@@ -85,10 +85,10 @@ int SioDone(int port)
     return 0;
 }
 
-int SioPuts(int port, const unsigned char *buffer, int64_t size)
+int SioPuts(int port, const unsigned char *buffer, int size)
 {
     int fd = port_fd(port);
-    int64_t done = 0;
+    int done = 0;
     ssize_t n;
     if (fd < 0)
         return fd;
@@ -105,7 +105,7 @@ int SioPuts(int port, const unsigned char *buffer, int64_t size)
     return (int)done;
 }
 
-int SioGets(int port, unsigned char *buffer, int64_t size)
+int SioGets(int port, unsigned char *buffer, int size)
 {
     int fd = port_fd(port);
     ssize_t n;

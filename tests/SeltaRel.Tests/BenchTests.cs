@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SeltaRel.Tests
 {
-    // Run in a process of its own: FrameBuffer's bitmap geometry is fixed by the first buffer made.
+    // Run in a process of its own: all bitmap frame buffers of a process share one geometry.
     [Trait("Part", "Bench")]
     public class BenchTests
     {
@@ -13,6 +13,10 @@ namespace SeltaRel.Tests
         {
             TestForm bench = Ui.Run(() => { TestForm form = new TestForm(); form.Show(); return form; });
             Form sender = Ui.Field<Form>(bench, "sender"), receiver = Ui.Field<Form>(bench, "receiver");
+            // a stop while the frames are still being built ends the sending, and it can start again
+            Ui.Run(() => Ui.Field<Button>(sender, "btnStartSending").PerformClick());
+            Ui.Run(() => Ui.Field<Button>(sender, "btnStopSending").PerformClick());
+            Ui.WaitFor(() => !Ui.Field<bool>(sender, "loopActive"), 60000);
             Ui.Run(() => Ui.Field<Button>(sender, "btnStartSending").PerformClick());
             double measured = 0;
             Ui.WaitFor(() => double.TryParse(Ui.Field<TextBox>(sender, "tbMeasured").Text, out measured) && measured > 0, 60000);

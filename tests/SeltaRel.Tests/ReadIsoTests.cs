@@ -31,6 +31,12 @@ namespace SeltaRel.Tests
         [Fact]
         public void ArrivalConnectsAndLocksFrameSize()
         {
+            // a device of another vendor connects nothing
+            using (ReadIsoWindow window = new ReadIsoWindow("0403 6001"))
+            {
+                Assert.Equal("Read ISO", Ui.Run(() => window.Form.Text));
+                Assert.Null(Ui.Field<SyroVik>(window.Form, "usb"));
+            }
             using (ReadIsoWindow window = new ReadIsoWindow(Usb.Camera))
             {
                 window.WaitFor(f => f.Text == "USB Camera Connected");
@@ -166,8 +172,11 @@ namespace SeltaRel.Tests
             File.Delete(path);
             using (ReadIsoWindow window = ReadIsoWindow.Connected())
             {
-                window.StartStream();
                 window.Set<TextBox>("imageSavePath", c => c.Text = path);
+                // no frame shown yet: nothing to save, and no crash
+                window.Click("btnSaveImage");
+                Assert.False(File.Exists(path));
+                window.StartStream();
                 window.Click("btnSaveImage");
             }
             using (Image saved = Image.FromFile(path))

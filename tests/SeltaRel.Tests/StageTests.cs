@@ -120,6 +120,8 @@ namespace SeltaRel.Tests
             Assert.True(stage.OneStepInitialization(out message));
             Assert.Equal("The stage is already initialized; already READY state!", message);
             stage.CloseCommLink();
+            // a status query that cannot be sent reads as still searching, and throws nothing
+            Assert.True(stage.xAxisReferenceSearchMoving());
         }
 
         [Fact]
@@ -161,9 +163,9 @@ namespace SeltaRel.Tests
             stage.GetAbsoluteXPositionMillimeters(ref x);
             stage.GetAbsoluteYPositionMillimeters(ref y);
             stage.GetAbsoluteZPositionMicroSteps(ref microSteps);
-            // a relative Z move counts in the board's own sign, the read is negated
+            // a relative Z move counts in the same sign as the absolute move and the read
             Assert.Equal(new[] { 1.5f, -0.5f }, new[] { x, y });
-            Assert.Equal(18214 - 36428, microSteps);
+            Assert.Equal(18214 + 36428, microSteps);
 
             Assert.True(stage.MoveXStageRelativeToMicroplateHomeMillimeters(1.0f));
             WaitWhileMoving(stage);

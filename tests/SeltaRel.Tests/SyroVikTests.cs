@@ -11,8 +11,8 @@ namespace SeltaRel.Tests
         public void BlankBoardGetsTheFirmwareOnArrival()
         {
             string hexPath = new SyroVik(0, 0, 100, 100).HexPath;
-            // two data records with a gap, then end of file
-            File.WriteAllLines(hexPath, new[] { ":0400000002000603F1", ":02000600AA55F9", ":00000001FF" });
+            // two data records with a gap, an extended address record (no code), then end of file
+            File.WriteAllLines(hexPath, new[] { ":0400000002000603F1", ":02000600AA55F9", ":020000040000FA", ":00000001FF" });
             try
             {
                 using (ReadIsoWindow window = new ReadIsoWindow(Usb.Board))
@@ -104,6 +104,18 @@ namespace SeltaRel.Tests
             // a broken delimiter is no delimiter
             buffer.Append(new byte[] { 0xFE, 0x01, 0xFF, 1, 2, 3, 4 }, 0, 7);
             Assert.False(buffer.GetLastFrameBuffer(out frame));
+
+            // bitmap frames take the size of their own buffer, as after a new frame size
+            parameters.storeAs24bppRgbBitmap = true;
+            foreach (int side in new[] { 10, 6 })
+            {
+                parameters.imageWidth = parameters.imageHeight = side;
+                buffer = new FrameBuffer(parameters);
+                buffer.Append24bppRgbBitmap(parameters.delimiter, 0, 4);
+                buffer.Append24bppRgbBitmap(new byte[side * side], 0, side * side);
+                Assert.True(buffer.GetLatest24bppRgbBitmapFrameBuffer(out frame));
+                Assert.Equal(side * (side * 3 + 2), frame.Length);   // rows padded to 4 bytes
+            }
         }
     }
 }

@@ -355,12 +355,12 @@ namespace GalbeTor
         public bool xAxisReferenceSearchMoving()
         {
             TmclReplyMessage tempTmclReplyMessage = null;
-            SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.RFS, (byte)TMCL.ReferenceSearchCommand.REFERENCE_SEARCH_STATUS, X_MOTOR, 0, ref tempTmclReplyMessage);
+            bool sent = SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.RFS, (byte)TMCL.ReferenceSearchCommand.REFERENCE_SEARCH_STATUS, X_MOTOR, 0, ref tempTmclReplyMessage);
 
-            // This reads the reply unconditionally. If SendCmd failed before assigning it, for
-            // example because the port is closed, tempTmclReplyMessage is still null and this line
-            // throws. The same holds for the Y and Z status checks.
-            if (tempTmclReplyMessage.Value != 0)
+            // A query that failed, for example because the port is closed, has no reply to read;
+            // like a failed position query in ReachedAxisPosition, it reads as still moving. The
+            // same holds for the Y and Z status checks.
+            if (!sent || tempTmclReplyMessage.Value != 0)
             {
                 return true;
             }
@@ -407,9 +407,9 @@ namespace GalbeTor
         public bool yAxisReferenceSearchMoving()
         {
             TmclReplyMessage tempTmclReplyMessage = null;
-            SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.RFS, (byte)TMCL.ReferenceSearchCommand.REFERENCE_SEARCH_STATUS, Y_MOTOR, 0, ref tempTmclReplyMessage);
+            bool sent = SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.RFS, (byte)TMCL.ReferenceSearchCommand.REFERENCE_SEARCH_STATUS, Y_MOTOR, 0, ref tempTmclReplyMessage);
 
-            if (tempTmclReplyMessage.Value != 0)
+            if (!sent || tempTmclReplyMessage.Value != 0)
             {
                 return true;
             }
@@ -456,9 +456,9 @@ namespace GalbeTor
         public bool zAxisReferenceSearchMoving()
         {
             TmclReplyMessage tempTmclReplyMessage = null;
-            SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.RFS, (byte)TMCL.ReferenceSearchCommand.REFERENCE_SEARCH_STATUS, Z_MOTOR, 0, ref tempTmclReplyMessage);
+            bool sent = SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.RFS, (byte)TMCL.ReferenceSearchCommand.REFERENCE_SEARCH_STATUS, Z_MOTOR, 0, ref tempTmclReplyMessage);
 
-            if (tempTmclReplyMessage.Value != 0)
+            if (!sent || tempTmclReplyMessage.Value != 0)
             {
                 return true;
             }
@@ -797,11 +797,13 @@ namespace GalbeTor
         }
 
         /// <summary>
-        /// Unlike the absolute Z move, the relative Z move sends the step count unnegated, so its
-        /// direction is in the controller's own sign.
+        /// Like the absolute Z move, the relative Z move negates the step count, so its direction
+        /// matches the sign that GetAbsoluteZPositionMicroSteps reads back.
         /// </summary>
         public bool MoveZStageToRelativePositionMicroSteps(int microSteps)
         {
+            microSteps = microSteps * -1;
+
             byte address = DEFAULT_ADDRESS;
             byte command = (byte)TMCL.Commands.MVP;
             byte type = (byte)TMCL.PositioningType.RELATIVE;

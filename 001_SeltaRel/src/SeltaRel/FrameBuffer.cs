@@ -171,7 +171,8 @@ namespace SeltaRel {
                     }
 
                     // Skips the slot a reader currently holds. This needs frameBufferCount of at
-                    // least 2, or the writer lands back on that slot.
+                    // least 3: with 2, the slot skipped to is the one just published, which a reader
+                    // may take next.
                     if (this.currentFrameWriteIdx == this.beingReadFrameIdx) {
                         if (++ currentFrameWriteIdx == this.fbParams.frameBufferCount) {
                             currentFrameWriteIdx = 0;
@@ -310,8 +311,8 @@ namespace SeltaRel {
         /// </summary>
         internal class DataBuffer24bppRgbBitmap {
             /// <summary>
-            /// Bitmap geometry is static and set by the first instance. All later instances share
-            /// the first width and height, whatever is passed to them.
+            /// Bitmap geometry is static: it is set by the first instance, and set again by an
+            /// instance of another width or height. Instances of the same size share it.
             /// </summary>
             private static BitMapParamsType BitMapParams;
             public  byte[] bmapDataBytes;
@@ -347,7 +348,7 @@ namespace SeltaRel {
             }
 
             public DataBuffer24bppRgbBitmap(int imageWidth, int imageHeight) {
-                if (!BitMapParams.initialized) {
+                if (!BitMapParams.initialized || BitMapParams.width != imageWidth || BitMapParams.height != imageHeight) {
                     DataBuffer24bppRgbBitmap.BitMapParams.bmap  = new Bitmap(imageWidth, imageHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
                     DataBuffer24bppRgbBitmap.BitMapParams.ptTopLeft = new Point(0,0);
                     DataBuffer24bppRgbBitmap.BitMapParams.rectBmap = new Rectangle(DataBuffer24bppRgbBitmap.BitMapParams.ptTopLeft, DataBuffer24bppRgbBitmap.BitMapParams.bmap.Size);

@@ -200,11 +200,6 @@ namespace SeltaRel
                 throw new InvalidOperationException(WRITE_LEN_OVER_MAX);
             }
 
-            // The data is staged in the instance buffer, and that buffer is what the transfer
-            // sends.
-            this.writeLength = writeLength;
-            Array.Copy(writeData, this.writeData, writeLength);
-
             startControlPacket.RequestType = (byte)REQ_HOST_TO_DEVICE | (byte)REQ_VENDOR;    // 0x40
             startControlPacket.Request = VR_I2C_WRITEb3;  // this request type has Setup byte
 
@@ -215,7 +210,14 @@ namespace SeltaRel
 
             lock (m_controlLockObj)
             {
+                // The data is staged in the instance buffer, and that buffer is what the transfer
+                // sends, so staging and sending share the lock. The buffer is pinned while the
+                // driver reads it.
+                this.writeLength = writeLength;
+                Array.Copy(writeData, this.writeData, writeLength);
+                GCHandle pinnedData = GCHandle.Alloc(this.writeData, GCHandleType.Pinned);
                 status = m_usbk.ControlTransfer(startControlPacket, Marshal.UnsafeAddrOfPinnedArrayElement(this.writeData, 0), writeLength, out lengthTransferred, IntPtr.Zero);
+                pinnedData.Free();
             }
             return status;
         }
@@ -260,7 +262,10 @@ namespace SeltaRel
 
             lock (m_controlLockObj)
             {
+                // Pinned, so the driver writes where the array stays.
+                GCHandle pinnedData = GCHandle.Alloc(readData, GCHandleType.Pinned);
                 status = m_usbk.ControlTransfer(startControlPacket, Marshal.UnsafeAddrOfPinnedArrayElement(readData, 0), readLength, out lengthTransferred, IntPtr.Zero);
+                pinnedData.Free();
             }
             if (status && (readLength == lengthTransferred))
             {

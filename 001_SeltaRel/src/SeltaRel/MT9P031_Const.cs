@@ -213,7 +213,7 @@ namespace SeltaRel
             /// to 46, lies inside them.
             /// </summary>
             public const ushort PLL_m_Factor_max = 256;
-            public const ushort PLL_m_Factor_bm8to15 = bm4 + bm5 + bm6 + bm7;
+            public const ushort PLL_m_Factor_bm8to15 = bm8 + bm9 + bm10 + bm11 + bm12 + bm13 + bm14 + bm15;
             public const int PLL_m_Factor_os8 = 8;
             // bm0-5
             public const ushort PLL_n_Divider_min = 0;
@@ -221,7 +221,7 @@ namespace SeltaRel
             /// The clock table uses only n dividers 1 and 3.
             /// </summary>
             public const ushort PLL_n_Divider_max = 63;
-            public const ushort PLL_n_Divider_bm0to5 = bm0 + bm1 + bm2 + bm3 + bm4;
+            public const ushort PLL_n_Divider_bm0to5 = bm0 + bm1 + bm2 + bm3 + bm4 + bm5;
         };
 
         // Register 18 //PLL Config 2

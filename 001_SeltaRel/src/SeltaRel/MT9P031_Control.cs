@@ -71,11 +71,11 @@ namespace SeltaRel {
 
             // Update sensor
             status = WriteWord16(4, (ushort)columnSize);
-            if (status) WriteWord16(3, (ushort)rowSize);
-            if (status) WriteWord16(2, (ushort)rowStart);
-            if (status) WriteWord16(1, (ushort)colStart);
+            if (status) status = WriteWord16(3, (ushort)rowSize);
+            if (status) status = WriteWord16(2, (ushort)rowStart);
+            if (status) status = WriteWord16(1, (ushort)colStart);
 
-            m_imageWindow.currentWindowSize = windowSizeElement;
+            if (status) m_imageWindow.currentWindowSize = windowSizeElement;
 
             return status;
         } // End SetWindowSize
@@ -190,12 +190,15 @@ return pvtI2C_7bitAddress;
 
             int length = readLengthBytes;
 
+            // Pinned, so the driver writes where the array stays.
+            GCHandle pinnedData = GCHandle.Alloc(readDataBytes, GCHandleType.Pinned);
             Status = m_usbk.ControlTransfer(
                 setupPacket,
                 Marshal.UnsafeAddrOfPinnedArrayElement(readDataBytes, 0),
 				length,
 				out lengthXfer,
                 IntPtr.Zero);
+            pinnedData.Free();
 
             if (!Status || readLengthBytes != lengthXfer) {
                 return false;
@@ -272,16 +275,15 @@ return pvtI2C_7bitAddress;
         } // End end ExitSoftStandby
 
         /// <summary>
-        /// Chooses the encoding by range: gains from 1 up to but not including 4.125, below 8.5,
-        /// and up to 128. Anything under 1 falls through to the mid-range encoder, and is clamped
-        /// up to 4.25 there.
+        /// Chooses the encoding by range: gains below 4.125, below 8.5, and up to 128. Anything
+        /// under 1 goes to the low-range encoder, which clamps it up to 1.
         /// </summary>
         public bool SetColorChannelGain(MT9P031_Const.GainColorChannel gainColorChannel, decimal gain_1to128)
         {
             bool status = false;
             ushort gainRegVal; // This is in sign magnitude hex. The 15th bit is a sign bit always set this 0, unless gain needs to be negative.
 
-            if ((gain_1to128 >= 1      ) && (gain_1to128 < 4.125M)) gainRegVal = MakeLowRangeGainWord(gain_1to128);
+            if (gain_1to128 < 4.125M) gainRegVal = MakeLowRangeGainWord(gain_1to128);
             else if (gain_1to128 < 8.5M) gainRegVal = MakeMidRangeGainWord(gain_1to128);
             else if (gain_1to128 <= 128   ) gainRegVal = MakeHighRangeGainWord(gain_1to128);
             else return false;

@@ -308,6 +308,10 @@ namespace SeltaRel
                     this.usbCoreFuncs.Dispose();
                 }
 
+                // The last device list is freed after the handle that may have come from it.
+                if (this.deviceList != null)
+                    this.deviceList.Free();
+
                 this._disposed = true;
             }
         }
@@ -508,12 +512,15 @@ namespace SeltaRel
                 // Byte 0 carries the reset value. It is written before the file is parsed because
                 // parsing overwrites it.
                 this.m_au8HexDownload[0] = 1;
+                // The image is pinned during each transfer, so the driver reads where it stays.
+                GCHandle pinnedImage = GCHandle.Alloc(this.m_au8HexDownload, GCHandleType.Pinned);
                 success = this.usbCoreFuncs.ControlTransfer(
                     SetupPacket,
                     Marshal.UnsafeAddrOfPinnedArrayElement(this.m_au8HexDownload, 0),
                     1,
                     out lengthTransferred,
                     IntPtr.Zero);
+                pinnedImage.Free();
                 if (success)
                 {
                     Trace.WriteLine("HexFileDownload(): 8051 placed in reset.");
@@ -526,9 +533,15 @@ namespace SeltaRel
 
             // A missing file throws here, after the 8051 has already been put in reset.
             StreamReader textFileReader = new StreamReader(this.strM600HexPathFile);
-            while ((textLine = textFileReader.ReadLine()) != null)
-                HexLineParse(textLine);
-            textFileReader.Close();
+            try
+            {
+                while ((textLine = textFileReader.ReadLine()) != null)
+                    HexLineParse(textLine);
+            }
+            finally
+            {
+                textFileReader.Close();
+            }
 
             maxTransferLength = 2048;
             transferLength = maxTransferLength;
@@ -550,12 +563,20 @@ namespace SeltaRel
                 SetupPacket.Length = transferLength;
                 SetupPacket.Value = requestLength;
 
+                GCHandle pinnedChunk = GCHandle.Alloc(this.m_au8HexDownload, GCHandleType.Pinned);
                 success = this.usbCoreFuncs.ControlTransfer(
                     SetupPacket,
                     Marshal.UnsafeAddrOfPinnedArrayElement(this.m_au8HexDownload, (int) requestLength),
                     (int) transferLength,
                     out lengthTransferred,
                     IntPtr.Zero);
+                pinnedChunk.Free();
+                // An incomplete image must not run, so the 8051 stays in reset.
+                if (!success)
+                {
+                    Trace.WriteLine("HexFileDownload(): FAILED to download the firmware; 8051 left in reset.");
+                    return;
+                }
                 requestLength += maxTransferLength;
             }
 
@@ -569,12 +590,14 @@ namespace SeltaRel
             SetupPacket.Value = 0xE600;
             SetupPacket.Length = 1;
             this.m_au8HexDownload[0] = 0;
+            GCHandle pinnedReset = GCHandle.Alloc(this.m_au8HexDownload, GCHandleType.Pinned);
             success = this.usbCoreFuncs.ControlTransfer(
                 SetupPacket,
                 Marshal.UnsafeAddrOfPinnedArrayElement(this.m_au8HexDownload, 0),
                 1,
                 out lengthTransferred,
                 IntPtr.Zero);
+            pinnedReset.Free();
 
             if (success)
             {
@@ -621,7 +644,10 @@ namespace SeltaRel
                 {
                     return;
                 }
+                // Any other record, such as an extended address, carries no code bytes.
                 strBuf = string.Format("Bad record type  {0}", strLine);
+                Trace.WriteLine(strBuf);
+                return;
             }
 
             for (x = 0; x < iNumByte; x++)
@@ -667,6 +693,9 @@ namespace SeltaRel
             if (VID_CYPRESS != deviceInfo.Common.Vid)
                 return;
 
+            // A handle opened before, by the constructor or an earlier arrival, is freed first.
+            if (this.usbCoreFuncs != null)
+                this.usbCoreFuncs.Free();
             this.usbCoreFuncs = new UsbK(deviceInfo);
             this.m_i2cControl = new I2C_Control(this.usbCoreFuncs);
             this.m_MT9P031_Control = new MT9P031_Control(this.usbCoreFuncs);

@@ -11,6 +11,8 @@ namespace SeltaRel
 	/// </summary>
 	internal class ReadIsoTransferQueue {
         private const int ERROR_IO_PENDING = 997;
+        private const int ERROR_IO_INCOMPLETE = 996;    // a wait that timed out on a read still in flight
+        private const int INFINITE = -1;
 
         // Parms
         public readonly UsbK Usb;
@@ -59,13 +61,14 @@ namespace SeltaRel
         } // end ReadIsoTransferQueue
 
         /// <summary>
-        /// Waits on every outstanding read with a zero timeout before freeing, then unpins the
-        /// buffers and releases the overlapped pool.
+        /// Cancels every outstanding read and waits until the driver is done with it before
+        /// freeing, then unpins the buffers and releases the overlapped pool.
         /// </summary>
         public void Destroy() {
             int transferred;
             foreach (IsoTransferItem iso in Pending) {
-                OvlPool.WaitAndRelease(iso.Ovl,0,out transferred);
+                OvlPool.Wait(iso.Ovl, 0, KOVL_WAIT_FLAG.CANCEL_ON_TIMEOUT, out transferred);
+                OvlPool.WaitAndRelease(iso.Ovl,INFINITE,out transferred);
             }
 
             Idle.Clear();
@@ -126,8 +129,12 @@ namespace SeltaRel
             ok = OvlPool.Wait(isoTransferItem.Ovl, timeoutMS, KOVL_WAIT_FLAG.NONE, out transferred);
             error = Marshal.GetLastWin32Error();
 
-            // The item goes back to Idle even on failure or timeout, so the caller can resubmit
-            // it.
+            // A read that timed out is still in flight, so it stays pending and is waited on again.
+            if (!ok && ERROR_IO_INCOMPLETE == error)
+                return error;
+
+            // The item goes back to Idle once its read has ended, even on failure, so the caller
+            // can resubmit it.
             Pending.RemoveFirst();
             Idle.AddLast(isoTransferItem);
 

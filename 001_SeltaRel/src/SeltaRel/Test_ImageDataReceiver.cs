@@ -258,8 +258,12 @@ namespace SeltaRel
 
         private void DisplayImage(Bitmap bm)
         {
+            Image shown = pbReceivedImage.Image;
             pbReceivedImage.Image = bm as Image;
             pbReceivedImage.Refresh();
+            // The frame replaced is shown no more.
+            if (shown != null)
+                shown.Dispose();
         }
 
         private void btnStopReceive_Click(object sender, EventArgs e)

@@ -315,6 +315,8 @@ namespace SeltaRel
             btnStartSending.Enabled = false;
             btnStopSending.Enabled = true;
 
+            // Cleared here, before the frames are built, so a stop pressed meanwhile still counts.
+            cancel = false;
             Thread sendThread = new Thread(() => TestSendData2());
             sendThread.Priority = ThreadPriority.Highest;
             sendThread.Start();
@@ -361,7 +363,6 @@ namespace SeltaRel
             loopCount = 0;
             loopsPerMeasurement = 20;
             int imageIndex = 0;
-            cancel = false;
             while (cancel == false)
             {
                 // Reset stops the stopwatch, so it is restarted on the first pass of every
@@ -510,6 +511,16 @@ namespace SeltaRel
         private void btnStopSending_Click(object sender, EventArgs e)
         {
             cancel = true;
+            btnStartSending.Enabled = true;
+            btnStopSending.Enabled = false;
+        }
+
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            // The send loop does not outlive its window.
+            if (loopActive)
+                cancel = true;
+            base.OnFormClosing(e);
         }
 
         private void cbShowSentImages_CheckedChanged(object sender, EventArgs e)

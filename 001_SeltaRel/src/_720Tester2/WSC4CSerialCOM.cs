@@ -59,11 +59,11 @@ namespace _720Tester2
         [DllImport("wsc32.dll")]
         public static extern int SioPutc(int Port, byte Byte);
         [DllImport("wsc32.dll")]
-        public static extern unsafe int SioPuts(int Port, byte* Buffer, long Size);
+        public static extern unsafe int SioPuts(int Port, byte* Buffer, int Size);
         [DllImport("wsc32.dll")]
         public static extern int SioGetc(int Port);
         [DllImport("wsc32.dll")]
-        public static extern unsafe int SioGets(int Port, byte* Buffer, long Size);
+        public static extern unsafe int SioGets(int Port, byte* Buffer, int Size);
         [DllImport("wsc32.dll")]
         public static extern int SioDTR(int Port, char Cmd);
         [DllImport("wsc32.dll")]

@@ -25,7 +25,8 @@ namespace SeltaRel.Tests
             // the newest frame: a white band from the top over a black rest
             Ui.WaitFor(() => shown.Image != null && ((Bitmap)shown.Image).GetPixel(0, 0).R == 255, 30000);
             Assert.Equal(0, Ui.Run(() => ((Bitmap)shown.Image).GetPixel(1000, 1999).R));
-            Ui.Run(() => Ui.Field<Button>(sender, "btnStopSending").PerformClick());
+            // closing the sender's window ends its sending
+            Ui.Run(() => sender.Close());
             Ui.Run(() => Ui.Field<Button>(receiver, "btnStopReceive").PerformClick());
             Ui.WaitFor(() => !Ui.Field<bool>(sender, "loopActive") && !Ui.Field<bool>(receiver, "loopActive"));
             Ui.Run(() => bench.Close());

@@ -312,6 +312,9 @@ namespace SeltaRel
 
         private void btnStartSending_Click(object sender, EventArgs e)
         {
+            // One send loop at a time: a stopped one may still be building its frames.
+            if (loopActive)
+                return;
             btnStartSending.Enabled = false;
             btnStopSending.Enabled = true;
 

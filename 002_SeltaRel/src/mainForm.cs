@@ -1202,15 +1202,16 @@ namespace SeltaRel
 			string friendlyName = deviceInfo.SymbolicLink;
 			KLST_SYNC_FLAG flag = (KLST_SYNC_FLAG)plugType;
 
+			// Like DeviceAdded, only a Cypress device's arrival or removal concerns the USB object.
+			if (deviceInfo.Common.Vid != SyroVik.VID_CYPRESS)
+			{
+				return;
+			}
+
 			switch(flag)
 			{
 				case KLST_SYNC_FLAG.ADDED:
 				{
-					// Like DeviceAdded, only a Cypress device concerns the USB object.
-					if (deviceInfo.Common.Vid != SyroVik.VID_CYPRESS)
-					{
-						break;
-					}
 					// Frame size and clock are locked while a device is attached, because the USB
 					// object and bitmaps were sized from them.
 					imageSizeWidth.ReadOnly = true;
@@ -1244,11 +1245,6 @@ namespace SeltaRel
 
 				case KLST_SYNC_FLAG.REMOVED:
 				{
-					// As on arrival.
-					if (deviceInfo.Common.Vid != SyroVik.VID_CYPRESS)
-					{
-						break;
-					}
 					// Frame size and clock may be changed again while nothing is attached.
 					imageSizeWidth.ReadOnly = false;
 					imageSizeHeight.ReadOnly = false;

@@ -1,5 +1,5 @@
 // Stand-in for the members of the libusbK .NET wrapper that SyroVik, its readers and mainForm
-// call, compiled into SyroVik.dll beside the wrapper part in 001_SeltaRel/src/libusbK. There is
+// call, compiled into SyroVik.dll beside the wrapper part in SyroVik/src/libusbK. There is
 // no libusbK driver here: the calls go to the stand-in devices in Devices.cs.
 using System;
 using System.Collections.Generic;

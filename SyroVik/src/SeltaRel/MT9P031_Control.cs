@@ -20,10 +20,10 @@ namespace SeltaRel {
         // Declare the device.
         private UsbK m_usbk;
 
-        private void MT9P031_Control_init3() 
+        private void MT9P031_Control_init() 
         {
             m_imageWindow = new MT9P031_Const.WindowSize();
-        } // End MT9P031_Control_init3
+        } // End MT9P031_Control_init
 
         /// <summary>
         /// Rounds odd values up by one, e.g. 15 becomes 16.
@@ -46,9 +46,8 @@ namespace SeltaRel {
         } // End GetWindowSize
 
         /// <summary>
-        /// Centres the window on the 2592 x 1944 array, with fixed offsets of 16 and 54 added. The
-        /// division is integer, so Ceiling has no effect. E.g. width 640: (2592-640)/2 + 16 = 992,
-        /// which is already even.
+        /// Centres the window on the 2592 x 1944 array, with fixed offsets of 16 and 54 added. E.g.
+        /// width 640: (2592-640)/2 + 16 = 992, which is already even.
         /// </summary>
         public bool SetWindowSize(MT9P031_Const.WindowSizeElement windowSizeElement)
         {
@@ -57,23 +56,23 @@ namespace SeltaRel {
             // Calculate offsets before and after windowing
             // The calculations assume the window is always in the exact middle of the image
             // as those are the optimum optical conditions.
-            int rowStart = (int)Math.Ceiling(System.Convert.ToDecimal(System.Convert.ToDecimal((2592 - windowSizeElement.width) / 2) + 16));
+            int columnStart = (MT9P031_Const.ActiveArrayWidth - windowSizeElement.width) / 2 + MT9P031_Const.ColumnActivePixelStartOffset;
+            MakeEven(ref columnStart);
+            int rowStart = (MT9P031_Const.ActiveArrayHeight - windowSizeElement.height) / 2 + MT9P031_Const.RowActivePixelStartOffset;
             MakeEven(ref rowStart);
-            int colStart = (int)Math.Ceiling(System.Convert.ToDecimal(System.Convert.ToDecimal((1944 - windowSizeElement.height) / 2) + 54));
-            MakeEven(ref colStart);
 
             int columnSize = windowSizeElement.width;
             MakeOdd(ref columnSize);
             int rowSize = windowSizeElement.height;
             MakeOdd(ref rowSize);
 
-            Trace.WriteLine(string.Format("columnSize = {0}, rowSize = {1}, columnStart = {2}, rowStart = {3}.", columnSize, rowSize, rowStart, colStart));
+            Trace.WriteLine(string.Format("columnSize = {0}, rowSize = {1}, columnStart = {2}, rowStart = {3}.", columnSize, rowSize, columnStart, rowStart));
 
             // Update sensor
-            status = WriteWord16(4, (ushort)columnSize);
-            if (status) status = WriteWord16(3, (ushort)rowSize);
-            if (status) status = WriteWord16(2, (ushort)rowStart);
-            if (status) status = WriteWord16(1, (ushort)colStart);
+            status = WriteWord16(MT9P031_Const.ColumnSize_reg4, (ushort)columnSize);
+            if (status) status = WriteWord16(MT9P031_Const.RowSize_reg3, (ushort)rowSize);
+            if (status) status = WriteWord16(MT9P031_Const.ColumnStart_reg2, (ushort)columnStart);
+            if (status) status = WriteWord16(MT9P031_Const.RowStart_reg1, (ushort)rowStart);
 
             if (status) m_imageWindow.currentWindowSize = windowSizeElement;
 
@@ -96,32 +95,32 @@ return pvtEXTCLK_frequency;
         {
             // Read to the divider word, zero the divider field, set Pixel Clock to 013
             ushort val = 0;
-            bool status = ReadWord16(0x0A, ref val);
+            bool status = ReadWord16(MT9P031_Const.PixelClockControl_reg10, ref val);
             if (!status) return false;
-            val = (ushort)((val & ~0x7F) + ((DividePixelClock_val) & 0x7F)); // pixel clock divider at bits[6-0]
-            status = WriteWord16(0x0A, val);
+            val = (ushort)((val & ~MT9P031_Const.PixelClockControl.DividePixelClock_bm0to6) + (DividePixelClock_val & MT9P031_Const.PixelClockControl.DividePixelClock_bm0to6)); // pixel clock divider at bits[6-0]
+            status = WriteWord16(MT9P031_Const.PixelClockControl_reg10, val);
 
             return status;
 
         } // end SetDividePixelClock
         public bool SetPLLParameters(MT9P031_Types.PLL_Parameters PLL_Parameters){
             // Packs M into the high byte and N into the low byte, e.g. M=16, N=1 gives 0x1001.
-            ushort i2cData_pll_config_1 = (ushort)((ushort)((ushort)PLL_Parameters.PLL_m_Factor << 8) + (ushort)PLL_Parameters.PLL_n_Divider);
-            ushort i2cData_pll_config_2 = (ushort)PLL_Parameters.PLL_p1_Divider;
+            ushort i2cData_pll_config_1 = (ushort)((PLL_Parameters.PLL_m_Factor << MT9P031_Const.PLLConfig1.PLL_m_Factor_os8) + PLL_Parameters.PLL_n_Divider);
+            ushort i2cData_pll_config_2 = PLL_Parameters.PLL_p1_Divider;
             // The writes run in this order: 0x51 to register 0x10, soft standby, both divider
             // writes, a 10 ms wait, leaving standby, 0x51, another 10 ms, then 0x53. The sequence
             // stops at the first failed write.
-            bool status = WriteWord16(0x10, 0x51);
+            bool status = WriteWord16(MT9P031_Const.PLLControl_reg16, 0x51);
 
             if ( !status ) return false;
 
             status = EnterSoftStandby();
             if (!status) return false;
 
-            status = WriteWord16(0x11, i2cData_pll_config_1);
+            status = WriteWord16(MT9P031_Const.PLLConfig1_reg17, i2cData_pll_config_1);
             if (!status) return false;
 
-            status = WriteWord16(0x12, i2cData_pll_config_2);
+            status = WriteWord16(MT9P031_Const.PLLConfig2_reg18, i2cData_pll_config_2);
             if ( !status ) return false;
 
             Thread.Sleep(10);
@@ -129,12 +128,12 @@ return pvtEXTCLK_frequency;
             status = ExitSoftStandby();
             if ( !status ) return false;
 
-            status = WriteWord16(0x10, 0x51);
+            status = WriteWord16(MT9P031_Const.PLLControl_reg16, 0x51);
             if (!status) return false;
 
             Thread.Sleep(10);
 
-            status = WriteWord16(0x10, 0x53);
+            status = WriteWord16(MT9P031_Const.PLLControl_reg16, 0x53);
             if (!status) return false;
 
 
@@ -147,7 +146,7 @@ return pvtEXTCLK_frequency;
 
             I2C_7bitAddress = IMAGE_SENSOR_I2C_ADDR;
             i2C_Control    = new I2C_Control(m_usbk);
-            MT9P031_Control_init3();
+            MT9P031_Control_init();
         }
         public I2C_Control i2C_Control { get {
 return pvtI2C_Control;
@@ -182,8 +181,8 @@ return pvtI2C_7bitAddress;
 
             int lengthXfer = 0;
             WINUSB_SETUP_PACKET setupPacket;
-            setupPacket.RequestType = 0xC0; // device-to-host vendor request
-            setupPacket.Request     = 0xB4; // read from I2C
+            setupPacket.RequestType = I2C_Control.REQ_DEVICE_TO_HOST | I2C_Control.REQ_VENDOR;
+            setupPacket.Request     = I2C_Control.VR_I2C_MT9P031_READb4;
             setupPacket.Value       = firstRegisterAddress ;
             setupPacket.Index       = I2C_7bitAddress ;
             setupPacket.Length      = readLengthBytes;
@@ -237,38 +236,38 @@ return pvtI2C_7bitAddress;
         } // End WriteWord16
 
         public bool EnterSoftStandby(){
-            bool status = WriteWord16(0x0B, 0x0002);   // reset bit[0]
+            bool status = WriteWord16(MT9P031_Const.Restart_reg11, 0x0002);   // reset bit[0]
             if (!status) return false;
 
-            status = WriteWord16(0x0B, 0x0003);    // to disable timing and stop generation of VALID or FRAME_VALID
+            status = WriteWord16(MT9P031_Const.Restart_reg11, 0x0003);    // to disable timing and stop generation of VALID or FRAME_VALID
             if (!status) return false;
 
-            status = WriteWord16(0x07, 0x1F82); // intial standby
+            status = WriteWord16(MT9P031_Const.OutputControl_reg7, 0x1F82); // intial standby
             if (!status) return false;
 
-            status = WriteWord16(0x07, 0x1F80); // now disabling output of parallel port
+            status = WriteWord16(MT9P031_Const.OutputControl_reg7, 0x1F80); // now disabling output of parallel port
             if (!status) return false;
 
-            status = WriteWord16(0x0B, 0x0001); // enabling the sequencer
+            status = WriteWord16(MT9P031_Const.Restart_reg11, 0x0001); // enabling the sequencer
             if (!status) return false;
 
             return true;
         } // End EnterSoftStandby
 
         public bool ExitSoftStandby(){
-            bool status = WriteWord16(0x0B, 0x0002);
+            bool status = WriteWord16(MT9P031_Const.Restart_reg11, 0x0002);
             if (!status) return false;
 
-            status = WriteWord16(0x0B, 0x0003); // to disable timing and stop generation of VALID or FRAME_VALID
+            status = WriteWord16(MT9P031_Const.Restart_reg11, 0x0003); // to disable timing and stop generation of VALID or FRAME_VALID
             if (!status) return false;
 
-            status = WriteWord16(0x07, 0x1F80);
+            status = WriteWord16(MT9P031_Const.OutputControl_reg7, 0x1F80);
             if (!status) return false;
 
-            status = WriteWord16(0x07, 0x1F82);
+            status = WriteWord16(MT9P031_Const.OutputControl_reg7, 0x1F82);
             if (!status) return false;
 
-            status = WriteWord16(0x0B, 0x0001); // enabling the sequencer
+            status = WriteWord16(MT9P031_Const.Restart_reg11, 0x0001); // enabling the sequencer
             if (!status) return false;
 
             return true;
@@ -290,16 +289,16 @@ return pvtI2C_7bitAddress;
             
             switch(gainColorChannel) {
 				case MT9P031_Const.GainColorChannel.BlueGainColorChannel:
-					status = WriteWord16(0x2C, gainRegVal);
+					status = WriteWord16(MT9P031_Const.BlueGain_reg44, gainRegVal);
 					break;
 				case MT9P031_Const.GainColorChannel.RedGainColorChannel:
-					status = WriteWord16(0x2D, gainRegVal);
+					status = WriteWord16(MT9P031_Const.RedGain_reg45, gainRegVal);
 					break;
 				case MT9P031_Const.GainColorChannel.Green1GainColorChannel:
-					status = WriteWord16(0x2B, gainRegVal);
+					status = WriteWord16(MT9P031_Const.Green1Gain_reg43, gainRegVal);
 					break;
 				case MT9P031_Const.GainColorChannel.Green2GainColorChannel:
-					status = WriteWord16(0x2E, gainRegVal);
+					status = WriteWord16(MT9P031_Const.Green2Gain_reg46, gainRegVal);
 					break;
                 default:
                     status = false;break;

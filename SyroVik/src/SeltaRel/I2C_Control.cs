@@ -200,7 +200,7 @@ namespace SeltaRel
                 throw new InvalidOperationException(WRITE_LEN_OVER_MAX);
             }
 
-            startControlPacket.RequestType = (byte)REQ_HOST_TO_DEVICE | (byte)REQ_VENDOR;    // 0x40
+            startControlPacket.RequestType = REQ_HOST_TO_DEVICE | REQ_VENDOR;    // 0x40
             startControlPacket.Request = VR_I2C_WRITEb3;  // this request type has Setup byte
 
             startControlPacket.Value = 0;   // Not used
@@ -253,7 +253,7 @@ namespace SeltaRel
 
             WINUSB_SETUP_PACKET startControlPacket;
             // Vendor, device-to-host, device recipient: 0x80 | 0x40 = 0xC0.
-            startControlPacket.RequestType = (byte)REQ_DEVICE_TO_HOST | (byte)REQ_VENDOR;    // 0xC0
+            startControlPacket.RequestType = REQ_DEVICE_TO_HOST | REQ_VENDOR;    // 0xC0
             startControlPacket.Request = VR_I2C_READb2;
 
             startControlPacket.Value = 0;      // Not used

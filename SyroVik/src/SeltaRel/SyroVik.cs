@@ -566,8 +566,8 @@ namespace SeltaRel
                 GCHandle pinnedChunk = GCHandle.Alloc(this.m_au8HexDownload, GCHandleType.Pinned);
                 success = this.usbCoreFuncs.ControlTransfer(
                     SetupPacket,
-                    Marshal.UnsafeAddrOfPinnedArrayElement(this.m_au8HexDownload, (int) requestLength),
-                    (int) transferLength,
+                    Marshal.UnsafeAddrOfPinnedArrayElement(this.m_au8HexDownload, requestLength),
+                    transferLength,
                     out lengthTransferred,
                     IntPtr.Zero);
                 pinnedChunk.Free();
@@ -655,7 +655,7 @@ namespace SeltaRel
                 // Data starts at column 9, two hex digits per byte.
                 strBuf = strLine.Substring(9 + (x * 2), 2);
                 iRecType = Int32.Parse(strBuf, System.Globalization.NumberStyles.HexNumber);
-                this.m_au8HexDownload[(int)nextByte] = (byte)iRecType;
+                this.m_au8HexDownload[nextByte] = (byte)iRecType;
                 nextByte += 1;
             }
             // Example: 16 bytes at 0x0100 leave the end address at 0x0110 or higher.
@@ -774,15 +774,15 @@ namespace SeltaRel
             // MAX7314 has 7 output ports for each LED, up to 448mA
 
             newValue = 0xFF;
-            this.m_i2cControl.WriteOneByte(0x2A, newValue);
+            this.m_i2cControl.WriteOneByte(I2C_Control.LED_I2C_ADDRESS, newValue);
             Thread.Sleep(5);
 
             newValue = ledId;
-            this.m_i2cControl.WriteOneByte(0x2A, newValue);
+            this.m_i2cControl.WriteOneByte(I2C_Control.LED_I2C_ADDRESS, newValue);
             Thread.Sleep(5);
 
             newValue = brightness;
-            this.m_i2cControl.WriteOneByte(0x2A, newValue);
+            this.m_i2cControl.WriteOneByte(I2C_Control.LED_I2C_ADDRESS, newValue);
             Thread.Sleep(5);
 
             return true;
@@ -862,7 +862,7 @@ namespace SeltaRel
                 digitalGainPre -= (MAX_DIGITAL_GAIN - HALF_ANALOG_GAIN);
 
                 // Constrain the digital gain value to the appropriate range.
-                UInt16 digitalGain = (ushort) Math.Min(digitalGainPre, MAX_DIGITAL_GAIN);
+                UInt16 digitalGain = Math.Min(digitalGainPre, MAX_DIGITAL_GAIN);
                 // Digital gain occupies the high byte.
                 DigitalGainCoded = (ushort) (digitalGain << 8);
 

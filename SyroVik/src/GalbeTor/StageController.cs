@@ -304,8 +304,8 @@ namespace GalbeTor
             TmclReplyMessage tempTmclReplyMessage = null;
 
             byte address = DEFAULT_ADDRESS;
-            byte command = 9;
-            byte type = 79;
+            byte command = TMCL.Commands.SGP;
+            byte type = TMCL.GPEndPolaritySwitch;
             int aMotor = 0;
             int value = 0;
             SendCmd(address, command, type, (byte)aMotor, value, ref tempTmclReplyMessage);
@@ -325,37 +325,37 @@ namespace GalbeTor
 
             nonInvertedSwitchPolarities();
 
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.HOME_REFERENCE_TYPE, X_MOTOR, 0, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.HOME_USE_EITHER_SWITCHES, X_MOTOR, 0, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.HOME_CLEAR_ACTUAL_POSITION_BEFORE_SEARCH, X_MOTOR, 0, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.HOME_REFERENCE_TYPE, X_MOTOR, 0, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.HOME_USE_EITHER_SWITCHES, X_MOTOR, 0, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.HOME_CLEAR_ACTUAL_POSITION_BEFORE_SEARCH, X_MOTOR, 0, ref tempTmclReplyMessage);
 
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.MAX_CURRENT, X_MOTOR, X_INIT_Max_Current, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.STANDBY_CURRENT, X_MOTOR, X_INIT_Standby_Current, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.MICROSTEP_RESOLUTION, X_MOTOR, X_INIT_Microstep_Resolution, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.RAMP_DIVISOR, X_MOTOR, X_INIT_Ramp_Divisor, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.PULSE_DIVISOR, X_MOTOR, X_INIT_Pulse_Divisor, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.MAX_POSITIONING_SPEED, X_MOTOR, X_INIT_Positioning_Speed, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.MAX_ACCELERATION, X_MOTOR, X_INIT_Max_Acceleration, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.MAX_CURRENT, X_MOTOR, X_INIT_Max_Current, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.STANDBY_CURRENT, X_MOTOR, X_INIT_Standby_Current, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.MICROSTEP_RESOLUTION, X_MOTOR, X_INIT_Microstep_Resolution, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.RAMP_DIVISOR, X_MOTOR, X_INIT_Ramp_Divisor, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.PULSE_DIVISOR, X_MOTOR, X_INIT_Pulse_Divisor, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.MAX_POSITIONING_SPEED, X_MOTOR, X_INIT_Positioning_Speed, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.MAX_ACCELERATION, X_MOTOR, X_INIT_Max_Acceleration, ref tempTmclReplyMessage);
             // Value 65 here, rather than Ref_Search_Left_Stop_Switch_Only, is the search mode used
             // for all three axes.
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.RIGHT_SW_STOP_ONLY, X_MOTOR, Ref_Search_Right_Stop_Switch_Only, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.RIGHT_SW_STOP_ONLY, X_MOTOR, Ref_Search_Right_Stop_Switch_Only, ref tempTmclReplyMessage);
             // X uses a literal 100 here, which equals X_INIT_Ref_Search_Speed. A change to that
             // constant would not reach this line.
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.REFERENCE_SEARCH_SPEED, X_MOTOR, 100, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.REF_SWITCH_SPEED, X_MOTOR, X_INIT_Ref_Switch_Speed, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.RFS, (byte)TMCL.ReferenceSearchCommand.START_REFERENCE_SEARCH, X_MOTOR, 0, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.REFERENCE_SEARCH_SPEED, X_MOTOR, 100, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.REF_SWITCH_SPEED, X_MOTOR, X_INIT_Ref_Switch_Speed, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.ReferenceSearchCommand.START_REFERENCE_SEARCH, X_MOTOR, 0, ref tempTmclReplyMessage);
         }
 
         public void StopXAxisReferenceSearch()
         {
             TmclReplyMessage tempTmclReplyMessage = null;
-            SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.RFS, (byte)TMCL.ReferenceSearchCommand.STOP_REFERENCE_SEARCH, X_MOTOR, 0, ref tempTmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.ReferenceSearchCommand.STOP_REFERENCE_SEARCH, X_MOTOR, 0, ref tempTmclReplyMessage);
         }
 
         public bool xAxisReferenceSearchMoving()
         {
             TmclReplyMessage tempTmclReplyMessage = null;
-            bool sent = SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.RFS, (byte)TMCL.ReferenceSearchCommand.REFERENCE_SEARCH_STATUS, X_MOTOR, 0, ref tempTmclReplyMessage);
+            bool sent = SendCmd(DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.ReferenceSearchCommand.REFERENCE_SEARCH_STATUS, X_MOTOR, 0, ref tempTmclReplyMessage);
 
             // A query that failed, for example because the port is closed, has no reply to read;
             // like a failed position query in ReachedAxisPosition, it reads as still moving. The
@@ -381,33 +381,33 @@ namespace GalbeTor
 
             nonInvertedSwitchPolarities();
 
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.HOME_REFERENCE_TYPE, Y_MOTOR, 0, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.HOME_USE_EITHER_SWITCHES, Y_MOTOR, 0, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.HOME_CLEAR_ACTUAL_POSITION_BEFORE_SEARCH, Y_MOTOR, 0, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.HOME_REFERENCE_TYPE, Y_MOTOR, 0, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.HOME_USE_EITHER_SWITCHES, Y_MOTOR, 0, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.HOME_CLEAR_ACTUAL_POSITION_BEFORE_SEARCH, Y_MOTOR, 0, ref tempTmclReplyMessage);
 
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.MAX_CURRENT, Y_MOTOR, Y_INIT_Max_Current, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.STANDBY_CURRENT, Y_MOTOR, Y_INIT_Standby_Current, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.MICROSTEP_RESOLUTION, Y_MOTOR, Y_INIT_Microstep_Resolution, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.RAMP_DIVISOR, Y_MOTOR, Y_INIT_Ramp_Divisor, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.PULSE_DIVISOR, Y_MOTOR, Y_INIT_Pulse_Divisor, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.MAX_POSITIONING_SPEED, Y_MOTOR, Y_INIT_Positioning_Speed, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.MAX_ACCELERATION, Y_MOTOR, Y_INIT_Max_Acceleration, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.RIGHT_SW_STOP_ONLY, Y_MOTOR, Ref_Search_Right_Stop_Switch_Only, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.REFERENCE_SEARCH_SPEED, Y_MOTOR, Y_INIT_Ref_Search_Speed, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.REF_SWITCH_SPEED, Y_MOTOR, Y_INIT_Ref_Switch_Speed, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.RFS, (byte)TMCL.ReferenceSearchCommand.START_REFERENCE_SEARCH, Y_MOTOR, 0, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.MAX_CURRENT, Y_MOTOR, Y_INIT_Max_Current, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.STANDBY_CURRENT, Y_MOTOR, Y_INIT_Standby_Current, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.MICROSTEP_RESOLUTION, Y_MOTOR, Y_INIT_Microstep_Resolution, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.RAMP_DIVISOR, Y_MOTOR, Y_INIT_Ramp_Divisor, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.PULSE_DIVISOR, Y_MOTOR, Y_INIT_Pulse_Divisor, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.MAX_POSITIONING_SPEED, Y_MOTOR, Y_INIT_Positioning_Speed, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.MAX_ACCELERATION, Y_MOTOR, Y_INIT_Max_Acceleration, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.RIGHT_SW_STOP_ONLY, Y_MOTOR, Ref_Search_Right_Stop_Switch_Only, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.REFERENCE_SEARCH_SPEED, Y_MOTOR, Y_INIT_Ref_Search_Speed, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.REF_SWITCH_SPEED, Y_MOTOR, Y_INIT_Ref_Switch_Speed, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.ReferenceSearchCommand.START_REFERENCE_SEARCH, Y_MOTOR, 0, ref tempTmclReplyMessage);
         }
 
         public void StopYAxisReferenceSearch()
         {
             TmclReplyMessage tempTmclReplyMessage = null;
-            SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.RFS, (byte)TMCL.ReferenceSearchCommand.STOP_REFERENCE_SEARCH, Y_MOTOR, 0, ref tempTmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.ReferenceSearchCommand.STOP_REFERENCE_SEARCH, Y_MOTOR, 0, ref tempTmclReplyMessage);
         }
 
         public bool yAxisReferenceSearchMoving()
         {
             TmclReplyMessage tempTmclReplyMessage = null;
-            bool sent = SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.RFS, (byte)TMCL.ReferenceSearchCommand.REFERENCE_SEARCH_STATUS, Y_MOTOR, 0, ref tempTmclReplyMessage);
+            bool sent = SendCmd(DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.ReferenceSearchCommand.REFERENCE_SEARCH_STATUS, Y_MOTOR, 0, ref tempTmclReplyMessage);
 
             if (!sent || tempTmclReplyMessage.Value != 0)
             {
@@ -430,33 +430,33 @@ namespace GalbeTor
 
             nonInvertedSwitchPolarities();
 
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.HOME_REFERENCE_TYPE, Z_MOTOR, 0, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.HOME_REFERENCE_TYPE, Z_MOTOR, 0, ref tempTmclReplyMessage);
             // Z is the only axis given a value of 1 for this parameter. X and Y use 0.
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.HOME_USE_EITHER_SWITCHES, Z_MOTOR, 1, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.HOME_CLEAR_ACTUAL_POSITION_BEFORE_SEARCH, Z_MOTOR, 0, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.HOME_USE_EITHER_SWITCHES, Z_MOTOR, 1, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.HOME_CLEAR_ACTUAL_POSITION_BEFORE_SEARCH, Z_MOTOR, 0, ref tempTmclReplyMessage);
 
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.MAX_CURRENT, Z_MOTOR, Z_INIT_Max_Current, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.STANDBY_CURRENT, Z_MOTOR, Z_INIT_Standby_Current, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.MICROSTEP_RESOLUTION, Z_MOTOR, Z_INIT_Microstep_Resolution, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.RAMP_DIVISOR, Z_MOTOR, Z_INIT_Ramp_Divisor, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.PULSE_DIVISOR, Z_MOTOR, Z_INIT_Pulse_Divisor, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.MAX_POSITIONING_SPEED, Z_MOTOR, Z_INIT_Positioning_Speed, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.MAX_ACCELERATION, Z_MOTOR, Z_INIT_Max_Acceleration, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.RIGHT_SW_STOP_ONLY, Z_MOTOR, Ref_Search_Right_Stop_Switch_Only, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.REFERENCE_SEARCH_SPEED, Z_MOTOR, Z_INIT_Ref_Search_Speed, ref tempTmclReplyMessage);
-            SendCmd(        DEFAULT_ADDRESS, (byte)TMCL.Commands.RFS, (byte)TMCL.ReferenceSearchCommand.START_REFERENCE_SEARCH, Z_MOTOR, 0, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.MAX_CURRENT, Z_MOTOR, Z_INIT_Max_Current, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.STANDBY_CURRENT, Z_MOTOR, Z_INIT_Standby_Current, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.MICROSTEP_RESOLUTION, Z_MOTOR, Z_INIT_Microstep_Resolution, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.RAMP_DIVISOR, Z_MOTOR, Z_INIT_Ramp_Divisor, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.PULSE_DIVISOR, Z_MOTOR, Z_INIT_Pulse_Divisor, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.MAX_POSITIONING_SPEED, Z_MOTOR, Z_INIT_Positioning_Speed, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.MAX_ACCELERATION, Z_MOTOR, Z_INIT_Max_Acceleration, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.RIGHT_SW_STOP_ONLY, Z_MOTOR, Ref_Search_Right_Stop_Switch_Only, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.REFERENCE_SEARCH_SPEED, Z_MOTOR, Z_INIT_Ref_Search_Speed, ref tempTmclReplyMessage);
+            SendCmd(        DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.ReferenceSearchCommand.START_REFERENCE_SEARCH, Z_MOTOR, 0, ref tempTmclReplyMessage);
         }
 
         public void StopZAxisReferenceSearch()
         {
             TmclReplyMessage tempTmclReplyMessage = null;
-            SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.RFS, (byte)TMCL.ReferenceSearchCommand.STOP_REFERENCE_SEARCH, Z_MOTOR, 0, ref tempTmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.ReferenceSearchCommand.STOP_REFERENCE_SEARCH, Z_MOTOR, 0, ref tempTmclReplyMessage);
         }
 
         public bool zAxisReferenceSearchMoving()
         {
             TmclReplyMessage tempTmclReplyMessage = null;
-            bool sent = SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.RFS, (byte)TMCL.ReferenceSearchCommand.REFERENCE_SEARCH_STATUS, Z_MOTOR, 0, ref tempTmclReplyMessage);
+            bool sent = SendCmd(DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.ReferenceSearchCommand.REFERENCE_SEARCH_STATUS, Z_MOTOR, 0, ref tempTmclReplyMessage);
 
             if (!sent || tempTmclReplyMessage.Value != 0)
             {
@@ -472,25 +472,25 @@ namespace GalbeTor
         public bool SetYAxisMaximumSpeed(int speed)
         {
             TmclReplyMessage tempTmclReplyMessage = null;
-            return SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.MAX_POSITIONING_SPEED, Y_MOTOR, speed, ref tempTmclReplyMessage);
+            return SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.MAX_POSITIONING_SPEED, Y_MOTOR, speed, ref tempTmclReplyMessage);
         }
 
         public bool SetYAxisMaximumAcceleration(int acceleration)
         {
             TmclReplyMessage tempTmclReplyMessage = null;
-            return SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.MAX_ACCELERATION, Y_MOTOR, acceleration, ref tempTmclReplyMessage);
+            return SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.MAX_ACCELERATION, Y_MOTOR, acceleration, ref tempTmclReplyMessage);
         }
 
         public bool SetXAxisMaximumSpeed(int speed)
         {
             TmclReplyMessage tempTmclReplyMessage = null;
-            return SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.MAX_POSITIONING_SPEED, X_MOTOR, speed, ref tempTmclReplyMessage);
+            return SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.MAX_POSITIONING_SPEED, X_MOTOR, speed, ref tempTmclReplyMessage);
         }
 
         public bool SetXAxisMaximumAcceleration(int acceleration)
         {
             TmclReplyMessage tempTmclReplyMessage = null;
-            return SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.SAP, (byte)TMCL.MotionControlParameters.MAX_ACCELERATION, X_MOTOR, acceleration, ref tempTmclReplyMessage);
+            return SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.MotionControlParameters.MAX_ACCELERATION, X_MOTOR, acceleration, ref tempTmclReplyMessage);
         }
 
         public bool GetAbsoluteYPositionMillimeters(ref float yAbsolutePositionMillimeters)
@@ -542,7 +542,7 @@ namespace GalbeTor
             bool returnValue = false;
             TmclReplyMessage tempTmclReplyMessage = null;
 
-            if (SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.GAP, (byte)TMCL.MotionControlParameters.ACTUAL_POSITION, Y_MOTOR, 0, ref tempTmclReplyMessage))
+            if (SendCmd(DEFAULT_ADDRESS, TMCL.Commands.GAP, TMCL.MotionControlParameters.ACTUAL_POSITION, Y_MOTOR, 0, ref tempTmclReplyMessage))
             {
                 returnValue = true;
                 yAbsolutePositionMicroSteps = tempTmclReplyMessage.Value;
@@ -557,7 +557,7 @@ namespace GalbeTor
             bool returnValue = false;
             TmclReplyMessage tempTmclReplyMessage = null;
 
-            if (SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.GAP, (byte)TMCL.MotionControlParameters.ACTUAL_POSITION, X_MOTOR, 0, ref tempTmclReplyMessage))
+            if (SendCmd(DEFAULT_ADDRESS, TMCL.Commands.GAP, TMCL.MotionControlParameters.ACTUAL_POSITION, X_MOTOR, 0, ref tempTmclReplyMessage))
             {
                 returnValue = true;
                 xAbsolutePositionMicroSteps = tempTmclReplyMessage.Value;
@@ -574,7 +574,7 @@ namespace GalbeTor
             // Z positions are negated both on read and on write, in
             // MoveZStageToAbsolutePositionMicroSteps. Callers therefore see the opposite sign from
             // the controller's counter.
-            if (SendCmd(DEFAULT_ADDRESS, (byte)TMCL.Commands.GAP, (byte)TMCL.MotionControlParameters.ACTUAL_POSITION, Z_MOTOR, 0, ref tempTmclReplyMessage))
+            if (SendCmd(DEFAULT_ADDRESS, TMCL.Commands.GAP, TMCL.MotionControlParameters.ACTUAL_POSITION, Z_MOTOR, 0, ref tempTmclReplyMessage))
             {
                 returnValue = true;
                 zAbsolutePositionMicroSteps = tempTmclReplyMessage.Value;
@@ -602,7 +602,7 @@ namespace GalbeTor
         public bool StopXMotor()
         {
             byte address = DEFAULT_ADDRESS;
-            byte command = (byte)TMCL.Commands.MST;
+            byte command = TMCL.Commands.MST;
             byte type = 0;
             byte aMotor = X_MOTOR;
             byte value = 0;
@@ -616,7 +616,7 @@ namespace GalbeTor
         public bool StopYMotor()
         {
             byte address = DEFAULT_ADDRESS;
-            byte command = (byte)TMCL.Commands.MST;
+            byte command = TMCL.Commands.MST;
             byte type = 0;
             byte aMotor = Y_MOTOR;
             byte value = 0;
@@ -630,7 +630,7 @@ namespace GalbeTor
         public bool StopZMotor()
         {
             byte address = DEFAULT_ADDRESS;
-            byte command = (byte)TMCL.Commands.MST;
+            byte command = TMCL.Commands.MST;
             byte type = 0;
             byte aMotor = Z_MOTOR;
             byte value = 0;
@@ -725,8 +725,8 @@ namespace GalbeTor
         public bool MoveXStageToAbsolutePositionMicroSteps(int microSteps)
         {
             byte address = DEFAULT_ADDRESS;
-            byte command = (byte)TMCL.Commands.MVP;
-            byte type = (byte)TMCL.PositioningType.ABSOLUTE;
+            byte command = TMCL.Commands.MVP;
+            byte type = TMCL.PositioningType.ABSOLUTE;
             byte aMotor = X_MOTOR;
             int value = microSteps;
             TmclReplyMessage tempTmclReplyMessage = null;
@@ -739,8 +739,8 @@ namespace GalbeTor
         public bool MoveYStageToAbsolutePositionMicroSteps(int microSteps)
         {
             byte address = DEFAULT_ADDRESS;
-            byte command = (byte)TMCL.Commands.MVP;
-            byte type = (byte)TMCL.PositioningType.ABSOLUTE;
+            byte command = TMCL.Commands.MVP;
+            byte type = TMCL.PositioningType.ABSOLUTE;
             byte aMotor = Y_MOTOR;
             int value = microSteps;
             TmclReplyMessage tempTmclReplyMessage = null;
@@ -757,8 +757,8 @@ namespace GalbeTor
             microSteps = microSteps * -1;
 
             byte address = DEFAULT_ADDRESS;
-            byte command = (byte)TMCL.Commands.MVP;
-            byte type = (byte)TMCL.PositioningType.ABSOLUTE;
+            byte command = TMCL.Commands.MVP;
+            byte type = TMCL.PositioningType.ABSOLUTE;
             byte aMotor = Z_MOTOR;
             int value = microSteps;
             TmclReplyMessage tempTmclReplyMessage = null;
@@ -771,8 +771,8 @@ namespace GalbeTor
         public bool MoveXStageToRelativePositionMicroSteps(int microSteps)
         {
             byte address = DEFAULT_ADDRESS;
-            byte command = (byte)TMCL.Commands.MVP;
-            byte type = (byte)TMCL.PositioningType.RELATIVE;
+            byte command = TMCL.Commands.MVP;
+            byte type = TMCL.PositioningType.RELATIVE;
             byte aMotor = X_MOTOR;
             int value = microSteps;
             TmclReplyMessage tempTmclReplyMessage = null;
@@ -785,8 +785,8 @@ namespace GalbeTor
         public bool MoveYStageToRelativePositionMicroSteps(int microSteps)
         {
             byte address = DEFAULT_ADDRESS;
-            byte command = (byte)TMCL.Commands.MVP;
-            byte type = (byte)TMCL.PositioningType.RELATIVE;
+            byte command = TMCL.Commands.MVP;
+            byte type = TMCL.PositioningType.RELATIVE;
             byte aMotor = Y_MOTOR;
             int value = microSteps;
             TmclReplyMessage tempTmclReplyMessage = null;
@@ -805,8 +805,8 @@ namespace GalbeTor
             microSteps = microSteps * -1;
 
             byte address = DEFAULT_ADDRESS;
-            byte command = (byte)TMCL.Commands.MVP;
-            byte type = (byte)TMCL.PositioningType.RELATIVE;
+            byte command = TMCL.Commands.MVP;
+            byte type = TMCL.PositioningType.RELATIVE;
             byte aMotor = Z_MOTOR;
             int value = microSteps;
             TmclReplyMessage tempTmclReplyMessage = null;
@@ -859,8 +859,8 @@ namespace GalbeTor
             bool returnValue = false;
 
             byte address = DEFAULT_ADDRESS;
-            byte command = (byte)TMCL.Commands.GAP;
-            byte type = 3;
+            byte command = TMCL.Commands.GAP;
+            byte type = TMCL.APActualVelocity;
             byte aMotor = motor;
             int value = 0;
 
@@ -868,7 +868,7 @@ namespace GalbeTor
 
             if (SendCmd(address, command, type, aMotor, value, ref tempTmclReplyMessage))
             {
-                // A reply value of 0 to parameter 3 is read as position reached.
+                // An actual velocity of 0 is read as position reached.
                 if (0 == tempTmclReplyMessage.Value)
                 {
                     returnValue = true;
@@ -902,7 +902,7 @@ namespace GalbeTor
             // Each request is a fixed 9-byte frame: address, command, type, motor, the 32-bit
             // value big-endian in bytes 4 to 7, then a checksum in byte 8. For example, a value of
             // 19200 (0x00004B00) goes out as 00 00 4B 00.
-            byte[] msgSent = new byte[9];
+            byte[] msgSent = new byte[TMCL.BYTES_PER_SEND_MESSAGE];
             msgSent[0] = address;
             msgSent[1] = command;
             msgSent[2] = type;

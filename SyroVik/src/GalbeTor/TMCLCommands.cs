@@ -74,8 +74,6 @@ namespace GalbeTor
                 throw new System.ArgumentException(s, "messageBytes");
             }
 
-            IList<byte> ilb = messageBytes;
-
             m_replyAddress = messageBytes[0];
             m_moduleAddress = messageBytes[1];
             m_status = messageBytes[2];
@@ -98,10 +96,10 @@ namespace GalbeTor
             m_checksumResult = false;
             // The checksum is the sum of bytes 0 to 7, excluding the checksum byte itself. It is
             // kept in a byte, so in the default unchecked context it wraps modulo 256: 200 + 100
-            // leaves 44. The bound 8 must change together with BYTES_PER_REPLY_MESSAGE.
-            for (int i = 0; i < 9-1; i++)  // this is not well isolated from implementation dependencies
+            // leaves 44.
+            for (int i = 0; i < TMCL.BYTES_PER_REPLY_MESSAGE - 1; i++)
             {
-                cs += (byte) ilb[i];                
+                cs += messageBytes[i];                
             }
 
             if (cs == m_checksum)
@@ -283,8 +281,7 @@ namespace GalbeTor
 
             /// <summary>
             /// Maps a command byte to its constant name for logging. Anything not listed, including
-            /// 7, 8 and 10 to 12, yields "???". The cases repeat the constant values as literals,
-            /// so a new command constant also needs a case here.
+            /// 7, 8 and 10 to 12, yields "???". A new command constant also needs a case here.
             /// </summary>
             public static string GetCommandDescription(Byte command)
             {
@@ -292,21 +289,21 @@ namespace GalbeTor
 
                 switch (command)
                 {
-                    case 3:
+                    case MST:
                         s = "MST"; break;
-                    case 4:
+                    case MVP:
                         s = "MVP"; break;
-                    case 5:
+                    case SAP:
                         s = "SAP"; break;
-                    case 6:
+                    case GAP:
                         s = "GAP"; break;
-                    case 9:
+                    case SGP:
                         s = "SGP"; break;
-                    case 13:
+                    case RFS:
                         s = "RFS"; break;
-                    case 27:
+                    case WAIT:
                         s = "WAIT"; break;
-                    case 138:
+                    case REQUEST_TARGET_POSITION_REACHED_EVENT:
                         s = "REQUEST_TARGET_POSITION_REACHED_EVENT"; break;
                     case 7:
                     case 8:

@@ -85,16 +85,16 @@ namespace GalbeTor
 
             if (m_serialPort.Transmit(command))
             {
-                int msgSize = 9;
+                int msgSize = TMCL.BYTES_PER_REPLY_MESSAGE;
                 long timeout = 500; // ms
 
                 if (m_serialPort.BlockUntilBytesReceived(msgSize, timeout))
                 {
-                    byte[] responseMessage = new byte[9];
+                    byte[] responseMessage = new byte[TMCL.BYTES_PER_REPLY_MESSAGE];
 
                     if (m_serialPort.Receive(ref responseMessage))
                     {
-                        responseMessageSize = 9;
+                        responseMessageSize = TMCL.BYTES_PER_REPLY_MESSAGE;
                         return responseMessage;
                     }
                 }

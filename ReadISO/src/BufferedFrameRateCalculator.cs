@@ -60,17 +60,17 @@ namespace SeltaRel
 
             if (0 < m_deltaTimeQueue.Count)
             {
-                float[] m_deltaTimes = m_deltaTimeQueue.ToArray();
+                float[] deltaTimes = m_deltaTimeQueue.ToArray();
 
                 float totalInverseDeltaTimes = 0;
-                foreach (float deltaTime in m_deltaTimes)
+                foreach (float deltaTime in deltaTimes)
                 {
                     // Averages per-interval rates, not total frames over total time: intervals of
                     // 0.1 s and 0.4 s give (10 + 2.5) / 2 = 6.25 fps, not 4.
                     totalInverseDeltaTimes += (1.0f / deltaTime);
                 }
 
-                averageFrameRate = (totalInverseDeltaTimes / m_deltaTimes.Length);
+                averageFrameRate = (totalInverseDeltaTimes / deltaTimes.Length);
             }
 
             return averageFrameRate;

@@ -851,11 +851,11 @@ namespace SeltaRel
 			exposureUpDown.Minimum = 0;
 			// Overrides the designer maximum of 255; 1943 is also the value InitializeImageSensor
 			// applies.
-			exposureUpDown.Maximum = 1943;
+			exposureUpDown.Maximum = SyroVik.MAX_IMAGE_SENSOR_EXPOSURE;
 
 			globalGain.Minimum = 0;
 			// Overrides the designer maximum of 777; DEFAULT_GAIN (50) lies inside this range.
-			globalGain.Maximum = 222;
+			globalGain.Maximum = SyroVik.MAX_GLOBAL_GAIN_PARAMETER_VALUE;
 
 
 			// set version display (use 'executable' version info)
@@ -999,7 +999,7 @@ namespace SeltaRel
 
 			// set pixel exposure time 
 			//
-			exposureUpDown.Value = 1943;
+			exposureUpDown.Value = SyroVik.MAX_IMAGE_SENSOR_EXPOSURE;
 			ushort ex = (ushort)exposureUpDown.Value;
 			SetExposure(ex); 
 
@@ -1095,7 +1095,7 @@ namespace SeltaRel
 				{
 					sw1.Stop();
 					TimeSpan ts = sw1.Elapsed;
-					double rate = (((double)(cnt - lastByteCount)) / (double)ts.TotalSeconds)/1.0e6;
+					double rate = (((double)(cnt - lastByteCount)) / ts.TotalSeconds)/1.0e6;
 					tbRate.Text = rate.ToString();
 					tbRate.Refresh();
 
@@ -1199,16 +1199,13 @@ namespace SeltaRel
 
 		private void OnHotPlugInvoked(KHOT_HANDLE hotHandle, KLST_DEVINFO_HANDLE deviceInfo, KLST_SYNC_FLAG plugType)
 		{
-			string friendlyName = deviceInfo.SymbolicLink;
-			KLST_SYNC_FLAG flag = (KLST_SYNC_FLAG)plugType;
-
 			// Like DeviceAdded, only a Cypress device's arrival or removal concerns the USB object.
 			if (deviceInfo.Common.Vid != SyroVik.VID_CYPRESS)
 			{
 				return;
 			}
 
-			switch(flag)
+			switch(plugType)
 			{
 				case KLST_SYNC_FLAG.ADDED:
 				{
@@ -1228,14 +1225,14 @@ namespace SeltaRel
 						// The next stream start rebuilds the bitmaps at this size.
 						videoParamsAlreadyInitialized = false;
 
-						usb = new SyroVik(0x04BC, 0x1004, videoParams);
+						usb = new SyroVik(0x04BC, SyroVik.PID_LSCOPE, videoParams);
 						Trace.WriteLine(string.Format("Instantiated 'SyroVik' with width = {0}, height = {1}.", videoParams.width, videoParams.height));
 					}
 					// add device
 					usb.DeviceAdded(deviceInfo);
 
 					// allow USB control user calls if the product ID is the FX2/FX3 'uvcext'
-					if (usb.ProductID == 0x1004)
+					if (usb.ProductID == SyroVik.PID_LSCOPE)
 					{
 						this.Text = usb.ProductName + " Connected"; 
 						EnableControls(true); 

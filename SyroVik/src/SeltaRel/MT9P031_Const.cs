@@ -151,7 +151,7 @@ namespace SeltaRel
 
 
 
-        // Part 1: Register addresses
+        // Register addresses
         public const byte RowStart_reg1 = 1;
         public const byte ColumnStart_reg2 = 2;
         public const byte RowSize_reg3 = 3;
@@ -168,7 +168,7 @@ namespace SeltaRel
         public const byte Green2Gain_reg46 = 46;
 
 
-        // Part 2: Parameter Sections as bitmask
+        // Parameter Sections as bitmask
 
         // Register 10 //Pixel Clock Control
         public static class PixelClockControl
@@ -327,7 +327,7 @@ namespace SeltaRel
             Blue_AnalogGain_bm0to5 = bm0 + bm1 + bm2 + bm3 + bm4 + bm5;
         };
 
-        // Part 3: Enumerations
+        // Enumerations
         public enum GainColorChannel
         {
             /// <summary>

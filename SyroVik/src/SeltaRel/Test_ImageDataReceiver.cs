@@ -259,7 +259,7 @@ namespace SeltaRel
         private void DisplayImage(Bitmap bm)
         {
             Image shown = pbReceivedImage.Image;
-            pbReceivedImage.Image = bm as Image;
+            pbReceivedImage.Image = bm;
             pbReceivedImage.Refresh();
             // The frame replaced is shown no more.
             if (shown != null)

@@ -946,6 +946,11 @@ namespace SeltaRel
 			isoThread.Priority = ThreadPriority.Highest;
 			isoThread.Start();
 
+			// The new stream counts from 0, so its first rate takes neither the old total nor the
+			// time the stream was stopped.
+			lastByteCount = 0;
+			sw1 = null;
+
 			tmrUpdateImage.Enabled = true;
 			tmrUpdate.Enabled = true;
 		}

@@ -148,6 +148,16 @@ namespace SeltaRel.Tests
                 double rate = 0;
                 window.WaitFor(f => window.Text("tbRate") != rateBefore && double.TryParse(window.Text("tbRate"), out rate));
                 Assert.InRange(rate, 1, 30);
+                // the first rate after a new start counts only that stream's bytes and time, though
+                // the last rate before the stop counted more bytes than that stream has by then
+                window.WaitFor(f => ulong.Parse(window.Text("tbNumBytesRead")) > 100000000);
+                rateBefore = window.Text("tbRate");
+                window.WaitFor(f => window.Text("tbRate") != rateBefore);
+                window.Click("btnStopStreamRead");
+                rateBefore = window.Text("tbRate");
+                window.StartStream();
+                window.WaitFor(f => window.Text("tbRate") != rateBefore && double.TryParse(window.Text("tbRate"), out rate));
+                Assert.InRange(rate, 1, 30);
             }
         }
 

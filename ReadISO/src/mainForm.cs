@@ -1153,8 +1153,10 @@ namespace SeltaRel
 		private void btnResetByteCount_Click(object sender, EventArgs e)
 		{
 			usb.ResetNumBytesReceived(); 
-			// The count restarts from 0, so the next rate must not subtract the old total.
+			// The count restarts from 0, so the first rate after the reset counts only the bytes
+			// and the time since the reset.
 			lastByteCount = 0;
+			sw1 = null;
 		}
 
 		private void btnSaveImage_Click(object sender, EventArgs e)

@@ -158,6 +158,15 @@ namespace SeltaRel.Tests
                 window.StartStream();
                 window.WaitFor(f => window.Text("tbRate") != rateBefore && double.TryParse(window.Text("tbRate"), out rate));
                 Assert.InRange(rate, 1, 30);
+                // a reset late in the rate's span: the next rate counts only the time since the reset
+                rateBefore = window.Text("tbRate");
+                double kept = 0;
+                window.WaitFor(f => window.Text("tbRate") != rateBefore && double.TryParse(window.Text("tbRate"), out kept));
+                Thread.Sleep(2000);
+                rateBefore = window.Text("tbRate");
+                window.Click("btnResetByteCount");
+                window.WaitFor(f => window.Text("tbRate") != rateBefore && double.TryParse(window.Text("tbRate"), out rate));
+                Assert.InRange(rate, kept / 2, 30);
             }
         }
 

@@ -117,6 +117,7 @@ namespace SeltaRel.Tests
             int x = -1;
             Assert.True(stage.GetAbsoluteXPositionMicroSteps(ref x));
             Assert.Equal(0, x);
+            Assert.True(Ui.Field<Thread>(stage, "m_initThread").Join(5000));
             Assert.True(stage.OneStepInitialization(out message));
             Assert.Equal("The stage is already initialized; already READY state!", message);
             stage.CloseCommLink();
